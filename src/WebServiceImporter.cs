@@ -450,6 +450,7 @@ namespace NationalInstruments.LabView.WebServiceUtilities
    		   	// null at the earlier CodeNamespace construction.
    		   	m_ServiceName = GetProxyClassName();
    		   	m_codeNamespace.Name = m_ServiceName;
+   		   	AddAuthenticationCode();
 	   	}
 
 
