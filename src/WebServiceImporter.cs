@@ -384,7 +384,7 @@ namespace NationalInstruments.LabView.WebServiceUtilities
 		   			csc.Add(
 		       		new CodeAssignStatement(
 		       		new CodeFieldReferenceExpression(
-		           	new CodeVariableReferenceExpression("webProxy"), "Credentials"),
+		           	new CodeVariableReferenceExpression("webproxy"), "Credentials"),
 		       		new CodeVariableReferenceExpression("proxyCredentials")));
 		   
 		   		} else {
@@ -392,7 +392,7 @@ namespace NationalInstruments.LabView.WebServiceUtilities
 		   			csc.Add(
 		       		new CodeAssignStatement(
 		       		new CodeFieldReferenceExpression(
-		           	new CodeVariableReferenceExpression("webProxy"), "Credentials"),
+		           	new CodeVariableReferenceExpression("webproxy"), "Credentials"),
 		       		new CodeVariableReferenceExpression("CredentialCache.DefaultCredentials")));
 		        }
 		        
@@ -401,7 +401,7 @@ namespace NationalInstruments.LabView.WebServiceUtilities
 		       	new CodeAssignStatement(
 		       	new CodeFieldReferenceExpression(
 		           new CodeThisReferenceExpression(), "Proxy"),
-		       	new CodeVariableReferenceExpression("webProxy")));
+		       	new CodeVariableReferenceExpression("webproxy")));
 		   	}
 		}
 
