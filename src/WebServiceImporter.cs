@@ -202,9 +202,9 @@ namespace NationalInstruments.LabView.WebServiceUtilities
 				WebProxy proxy = new WebProxy(m_ProxyServerInfo.address, m_ProxyServerInfo.port);
 				if (m_ProxyServerInfo.needAuthen)
 				{
-					// The proxy host string is parsed as a Uri here, so a bare host name without a
-					// scheme throws and is reported through Create.
-					proxy.Credentials = GenCredentialObject(m_ProxyServerInfo.address, m_ProxyServerInfo.username, m_ProxyServerInfo.password, m_ProxyServerInfo.domain);
+					// The address is a host name, not a URL, so one credential answers for the proxy
+					// whatever URL and scheme it is looked up with.
+					proxy.Credentials = new NetworkCredential(m_ProxyServerInfo.username, m_ProxyServerInfo.password, m_ProxyServerInfo.domain);
 		   		}
 				else 
 				{
@@ -379,13 +379,15 @@ namespace NationalInstruments.LabView.WebServiceUtilities
 
 		   		if (m_ProxyServerInfo.needAuthen) 
 				{
-					GenAuthentication(csc, "proxyCredentials", m_ProxyServerInfo.address, m_ProxyServerInfo.username, m_ProxyServerInfo.password, m_ProxyServerInfo.domain);
-					// webproxy.Credentials = proxyCredentials;
+					// webproxy.Credentials = new NetworkCredential(username, password, domain);
 		   			csc.Add(
 		       		new CodeAssignStatement(
 		       		new CodeFieldReferenceExpression(
 		           	new CodeVariableReferenceExpression("webproxy"), "Credentials"),
-		       		new CodeVariableReferenceExpression("proxyCredentials")));
+		       		new CodeObjectCreateExpression("NetworkCredential",
+						new CodePrimitiveExpression(m_ProxyServerInfo.username),
+						new CodePrimitiveExpression(m_ProxyServerInfo.password),
+						new CodePrimitiveExpression(m_ProxyServerInfo.domain))));
 		   
 		   		} else {
 					// webproxy.Credentials = CredentialCache.DefaultCredentials;
