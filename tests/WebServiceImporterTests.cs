@@ -74,7 +74,7 @@ public class WebServiceImporterTests : IDisposable
 
 		Assert.NotEqual(ErrorCode.NoError, importer.ImportAndGenerateProxy("", ref results));
 		Assert.Equal(ErrorCode.CompileError, importer.ImportAndGenerateProxy(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), ref results));
-		Assert.Contains("System", results);
+		Assert.Contains("`System.System'", results);
 	}
 
 	[Fact]
