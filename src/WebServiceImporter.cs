@@ -217,16 +217,18 @@ namespace NationalInstruments.LabView.WebServiceUtilities
 		   	// ErrorCode by Create.
 		   	HttpWebResponse resp = (HttpWebResponse) req.GetResponse();
 		   	Stream stream = resp.GetResponseStream();
-		   	// The response is decoded as ASCII, so non-ASCII characters in the description are not
-		   	// preserved.
-		   	StreamReader sr = new StreamReader(stream, Encoding.ASCII);
+		   	// The response is decoded as UTF-8, the XML default, unless a byte order mark says otherwise.
+		   	StreamReader sr = new StreamReader(stream, Encoding.UTF8);
 		   	XmlTextReader tr = new XmlTextReader (sr);
 		   	// Turning off the resolver stops the reader from fetching external DTDs or entities
 		   	// named in the downloaded description.
 		   	tr.XmlResolver = null;
-		   	m_serviceDescription = ServiceDescription.Read (tr);
-		   	tr.Close();
-		   	sr.Close();
+		   	try {
+		   		m_serviceDescription = ServiceDescription.Read (tr);
+		   	} finally {
+		   		tr.Close();
+		   		sr.Close();
+		   	}
 
 			Import ();
 		}
@@ -503,6 +505,9 @@ namespace NationalInstruments.LabView.WebServiceUtilities
 				unsolvedRefList.Clear();
 				foreach (System.CodeDom.Compiler.CompilerError error in results.Errors)
 				{
+					// Warnings do not stop the assembly from being built, so they are not reported.
+					if (error.IsWarning)
+						continue;
 					// remove the duplicate error texts
 					if(-1 == retval.IndexOf(error.ErrorText))
 						retval = retval + error.ErrorText + '\n';
