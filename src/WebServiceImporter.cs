@@ -157,7 +157,7 @@ namespace NationalInstruments.LabView.WebServiceUtilities
 		       foreach (Operation o in p.Operations) {
 		           // One entry per operation across all port types, in document order; an
 		           // operation without documentation adds an empty or null entry.
-		           tmp.Add((string)o.Documentation);
+		           tmp.Add(o.Documentation);
 		       }
 		   }
 	   
