@@ -15,12 +15,12 @@ public class WebServiceImporterTests : IDisposable
 		server.Dispose();
 	}
 
-	static WebServiceImporter Create(WebServiceInfo webInfo, ProxyServerInfo proxyInfo, int expectedCode)
+	static WebServiceImporter Create(WebServiceInfo webInfo, ProxyServerInfo proxyInfo, ErrorCode expectedCode)
 	{
 		int code;
 		WebServiceImporter importer = WebServiceImporter.Create(webInfo, proxyInfo, out code);
-		Assert.Equal(expectedCode, code);
-		Assert.Equal(expectedCode == 0, importer != null);
+		Assert.Equal((int)expectedCode, code);
+		Assert.Equal(expectedCode == ErrorCode.NoError, importer != null);
 		return importer;
 	}
 
@@ -38,7 +38,7 @@ public class WebServiceImporterTests : IDisposable
 	[Fact]
 	public void ReadsAndListsTheService()
 	{
-		WebServiceImporter importer = Create(new WebServiceInfo { url = server.Url("/Calculator.wsdl") }, new ProxyServerInfo(), 0);
+		WebServiceImporter importer = Create(new WebServiceInfo { url = server.Url("/Calculator.wsdl") }, new ProxyServerInfo(), ErrorCode.NoError);
 
 		Assert.Equal("Calculator", importer.ServiceName);
 		Assert.Equal(new[] { "Add", "Negate", ".ctor" }, importer.Methods);
@@ -51,16 +51,16 @@ public class WebServiceImporterTests : IDisposable
 	{
 		server.Pages["/page.html"] = "<html><body>not a description</body></html>";
 
-		Create(new WebServiceInfo { url = "" }, new ProxyServerInfo(), 202);
-		Create(new WebServiceInfo { url = "not a url" }, new ProxyServerInfo(), 204);
-		Create(new WebServiceInfo { url = server.Url("/Missing.wsdl") }, new ProxyServerInfo(), 203);
-		Create(new WebServiceInfo { url = server.Url("/page.html") }, new ProxyServerInfo(), 203);
+		Create(new WebServiceInfo { url = "" }, new ProxyServerInfo(), ErrorCode.BadArgument);
+		Create(new WebServiceInfo { url = "not a url" }, new ProxyServerInfo(), ErrorCode.BadlyFormattedURL);
+		Create(new WebServiceInfo { url = server.Url("/Missing.wsdl") }, new ProxyServerInfo(), ErrorCode.UrlNotFoundOrBadWSDL);
+		Create(new WebServiceInfo { url = server.Url("/page.html") }, new ProxyServerInfo(), ErrorCode.UrlNotFoundOrBadWSDL);
 	}
 
 	[Fact]
 	public void GeneratesProxyAssemblyWithDefaultCredentials()
 	{
-		WebServiceImporter importer = Create(new WebServiceInfo { url = server.Url("/Calculator.wsdl") }, new ProxyServerInfo(), 0);
+		WebServiceImporter importer = Create(new WebServiceInfo { url = server.Url("/Calculator.wsdl") }, new ProxyServerInfo(), ErrorCode.NoError);
 
 		Assert.Same(CredentialCache.DefaultCredentials, Generate(importer).Credentials);
 	}
@@ -69,7 +69,7 @@ public class WebServiceImporterTests : IDisposable
 	public void GenerationReportsEmptyPathAndCompileErrors()
 	{
 		server.Pages["/System.wsdl"] = server.Pages["/Calculator.wsdl"].Replace("service name=\"Calculator\"", "service name=\"System\"");
-		WebServiceImporter importer = Create(new WebServiceInfo { url = server.Url("/System.wsdl") }, new ProxyServerInfo(), 0);
+		WebServiceImporter importer = Create(new WebServiceInfo { url = server.Url("/System.wsdl") }, new ProxyServerInfo(), ErrorCode.NoError);
 		string results = "";
 
 		Assert.NotEqual(ErrorCode.NoError, importer.ImportAndGenerateProxy("", ref results));
@@ -83,8 +83,8 @@ public class WebServiceImporterTests : IDisposable
 		server.Login = "user:secret";
 		string url = server.Url("/Calculator.wsdl");
 
-		Create(new WebServiceInfo { url = url }, new ProxyServerInfo(), 203);
-		WebServiceImporter importer = Create(new WebServiceInfo { url = url, needAuthen = true, username = "user", password = "secret", domain = "dom" }, new ProxyServerInfo(), 0);
+		Create(new WebServiceInfo { url = url }, new ProxyServerInfo(), ErrorCode.UrlNotFoundOrBadWSDL);
+		WebServiceImporter importer = Create(new WebServiceInfo { url = url, needAuthen = true, username = "user", password = "secret", domain = "dom" }, new ProxyServerInfo(), ErrorCode.NoError);
 
 		NetworkCredential login = Generate(importer).Credentials.GetCredential(new Uri(url), "Basic");
 		Assert.Equal("user", login.UserName);
@@ -96,7 +96,7 @@ public class WebServiceImporterTests : IDisposable
 	public void ReadsThroughProxyAndGeneratedProxyUsesIt()
 	{
 		ProxyServerInfo proxyInfo = new ProxyServerInfo { needProxy = true, address = "127.0.0.1", port = server.Port };
-		WebServiceImporter importer = Create(new WebServiceInfo { url = "http://calc.test/Calculator.wsdl" }, proxyInfo, 0);
+		WebServiceImporter importer = Create(new WebServiceInfo { url = "http://calc.test/Calculator.wsdl" }, proxyInfo, ErrorCode.NoError);
 		Assert.Equal("Calculator", importer.ServiceName);
 
 		WebProxy proxy = Assert.IsType<WebProxy>(Generate(importer).Proxy);
@@ -111,9 +111,9 @@ public class WebServiceImporterTests : IDisposable
 			needAuthen = true, username = "proxyuser", password = "wrong", domain = "dom" };
 		WebServiceInfo webInfo = new WebServiceInfo { url = "http://calc.test/Calculator.wsdl" };
 
-		Create(webInfo, proxyInfo, 203);
+		Create(webInfo, proxyInfo, ErrorCode.UrlNotFoundOrBadWSDL);
 		proxyInfo.password = "proxysecret";
-		WebServiceImporter importer = Create(webInfo, proxyInfo, 0);
+		WebServiceImporter importer = Create(webInfo, proxyInfo, ErrorCode.NoError);
 		Assert.Equal("Calculator", importer.ServiceName);
 
 		WebProxy proxy = (WebProxy)Generate(importer).Proxy;
